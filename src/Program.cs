@@ -850,7 +850,7 @@ namespace PELTELOR.ElreVia.LACUtil
             char[] stSep = new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
             if (!Directory.Exists(stDirectory))
             {
-                int idx = stDirectory.Trim(stSep).LastIndexOfAny(stSep);
+                int idx = stDirectory.TrimEnd(stSep).LastIndexOfAny(stSep);
                 if (idx < 0)
                     return;
                 CreateDirectoryIfNotExisting(stDirectory.Substring(0, idx));
