@@ -86,6 +86,23 @@ public sealed class LacUtilTests : IDisposable
         Assert.True(File.Exists(Path.Combine(root, "app", "de", "Foo.resources.dll")), output);
     }
 
+    [Fact]
+    public void UpdateGacReplacesOnlyAnOlderFileVersion()
+    {
+        foreach (var name in new[] { "Older", "Same" })
+        {
+            string inGac = Compile($"old/{name}.dll", $"public class {name} {{}}", fileVersion: name == "Older" ? "1.0.0.0" : "1.0.0.7");
+            Start("gacutil", "-i", inGac, "-gacdir", gac);
+            Compile($"new/{name}.dll", $"public class {name} {{ public int Changed; }}", fileVersion: "1.0.0.7");
+        }
+
+        var (code, output) = Run("updategac", Path.Combine(root, "new"));
+        Assert.Equal(0, code);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(root, "new", "Older.dll")), File.ReadAllBytes(GacFile("Older")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(root, "old", "Same.dll")), File.ReadAllBytes(GacFile("Same")));
+        Assert.DoesNotContain("'Same,", output);
+    }
+
     [Theory]
     [InlineData(1, "Unrecognized option: 'bogus'", "bogus")]
     [InlineData(1, "Combination of option /install|installfolder|updateGAC is not allowed", "install", "a.dll", "/f:dir")]
@@ -150,4 +167,7 @@ public sealed class LacUtilTests : IDisposable
 
     static string Token(string assembly) =>
         Convert.ToHexStringLower(AssemblyName.GetAssemblyName(assembly).GetPublicKeyToken()!);
+
+    string GacFile(string name) =>
+        Directory.GetFiles(Path.Combine(gac, "lib", "mono", "gac", name), name + ".dll", SearchOption.AllDirectories).Single();
 }
