@@ -15,13 +15,7 @@ public sealed class LacUtilTests : IDisposable
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "LacUtilExe").Value!);
 
     readonly string root = Directory.CreateTempSubdirectory("lacutil").FullName;
-    readonly string gac;
-
-    public LacUtilTests()
-    {
-        gac = Path.Combine(root, "gac");
-        Start("sn", "-q", "-k", Path.Combine(root, "key.snk"));
-    }
+    string Gac => Path.Combine(root, "gac");
 
     public void Dispose() => Directory.Delete(root, true);
 
@@ -92,7 +86,7 @@ public sealed class LacUtilTests : IDisposable
         foreach (var name in new[] { "Older", "Same" })
         {
             string inGac = Compile($"old/{name}.dll", $"public class {name} {{}}", fileVersion: name == "Older" ? "1.0.0.0" : "1.0.0.7");
-            Start("gacutil", "-i", inGac, "-gacdir", gac);
+            Start("gacutil", "-i", inGac, "-gacdir", Gac);
             Compile($"new/{name}.dll", $"public class {name} {{ public int Changed; }}", fileVersion: "1.0.0.7");
         }
 
@@ -128,7 +122,7 @@ public sealed class LacUtilTests : IDisposable
     (int Code, string Output) Run(params string[] args) => Run(args, new (string, string)[0]);
 
     (int Code, string Output) Run(string[] args, params (string Name, string Value)[] environment) =>
-        Start("mono", new[] { LacUtilExe }.Concat(args).ToArray(), environment.Append(("MONO_GAC_PREFIX", gac)).ToArray());
+        Start("mono", new[] { LacUtilExe }.Concat(args).ToArray(), environment.Append(("MONO_GAC_PREFIX", Gac)).ToArray());
 
     static (int Code, string Output) Start(string file, params string[] args) => Start(file, args, new (string, string)[0]);
 
@@ -156,8 +150,11 @@ public sealed class LacUtilTests : IDisposable
             $"[assembly: System.Reflection.AssemblyFileVersion(\"{fileVersion}\")]\n" +
             $"[assembly: System.Reflection.AssemblyCulture(\"{culture}\")]\n" + code);
         var args = new List<string> { "-t:library", "-out:" + output, source };
+        string key = Path.Combine(root, "key.snk");
+        if (signed && !File.Exists(key))
+            Start("sn", "-q", "-k", key);
         if (signed)
-            args.Add("-keyfile:" + Path.Combine(root, "key.snk"));
+            args.Add("-keyfile:" + key);
         if (refs != null)
             args.Add("-r:" + refs);
         var (exitCode, text) = Start("mcs", args.ToArray());
@@ -169,5 +166,5 @@ public sealed class LacUtilTests : IDisposable
         Convert.ToHexStringLower(AssemblyName.GetAssemblyName(assembly).GetPublicKeyToken()!);
 
     string GacFile(string name) =>
-        Directory.GetFiles(Path.Combine(gac, "lib", "mono", "gac", name), name + ".dll", SearchOption.AllDirectories).Single();
+        Directory.GetFiles(Path.Combine(Gac, "lib", "mono", "gac", name), name + ".dll", SearchOption.AllDirectories).Single();
 }
