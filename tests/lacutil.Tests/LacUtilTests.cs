@@ -114,7 +114,11 @@ public sealed class LacUtilTests : IDisposable
     [Fact]
     public void NonRootUserNeedsAdminRights()
     {
-        var (code, output) = Start("setpriv", "--reuid=65534", "--regid=65534", "--clear-groups", "mono", LacUtilExe, "install", LacUtilExe, "/t:" + root);
+        // The other user can't read a checkout under a private folder: it runs a copy in the temp folder.
+        string exe = Path.Combine(root, "lacutil.exe");
+        File.Copy(LacUtilExe, exe);
+        File.SetUnixFileMode(root, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
+        var (code, output) = Start("setpriv", "--reuid=65534", "--regid=65534", "--clear-groups", "mono", exe, "install", exe, "/t:" + root);
         Assert.Equal(1, code);
         Assert.Contains("Admin rights needed", output);
     }
