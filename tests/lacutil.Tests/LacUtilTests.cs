@@ -37,7 +37,7 @@ public sealed class LacUtilTests : IDisposable
         Compile("src/de/Foo.resources.dll", "", culture: "de");
         string lacDir = Path.Combine("LacBinaries", "GAC_MSIL", "Foo", "1.2.3.4__" + Token(foo));
 
-        var (code, output) = Run("install", foo, "--target=" + Path.Combine(root, "out"));
+        var (code, output) = Run(new[] { "install", foo, "--target=%LAC_ROOT%/out" }, ("LAC_ROOT", root));
         Assert.Equal(0, code);
         Assert.Contains("Installing de-Foo.resources.dll", output);
         Assert.True(File.Exists(Path.Combine(root, "out", lacDir, "Foo.dll")), output);
