@@ -342,6 +342,7 @@ namespace PELTELOR.ElreVia.LACUtil
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
+                        return 1;
                     }
                 }
                 else if (executeAction == Action.InstallFolder)
@@ -426,9 +427,9 @@ namespace PELTELOR.ElreVia.LACUtil
                                 else
                                     Console.WriteLine(string.Format("{0} added.", stRefAssemblyFileName));
 
-                                // Only the first level of subfolders is mirrored before the
-                                // recursive file copy below.
-                                foreach (string stDirPath in Directory.GetDirectories(stRefAssemblyDirectory, "*", SearchOption.TopDirectoryOnly))
+                                // All subfolders are mirrored before the recursive file copy
+                                // below.
+                                foreach (string stDirPath in Directory.GetDirectories(stRefAssemblyDirectory, "*", SearchOption.AllDirectories))
                                     Directory.CreateDirectory(stDirPath.Replace(stRefAssemblyDirectory, stTargetDirectory));
 
                                 //Copy all the files & Replaces any files with the same name
@@ -561,8 +562,9 @@ namespace PELTELOR.ElreVia.LACUtil
                     }
 
                 }
-                catch
+                catch (Exception e)
                 {
+                    Console.WriteLine(e.Message);
                     continue;
                 }
             }

@@ -47,6 +47,10 @@ public sealed class LacUtilTests : IDisposable
         (code, output) = Run(new[] { "install", foo }, ("ELREVIA_OUTPUTDIR", Path.Combine(root, "default")));
         Assert.Equal(0, code);
         Assert.True(File.Exists(Path.Combine(root, "default", lacDir, "Foo.dll")), output);
+
+        File.WriteAllText(Path.Combine(root, "notes.dll"), "not an assembly");
+        (code, output) = Run("install", Path.Combine(root, "notes.dll"), "/t:" + root);
+        Assert.Equal(1, code);
     }
 
     [Fact]
@@ -70,6 +74,8 @@ public sealed class LacUtilTests : IDisposable
         string foo = Compile("lib/Foo.dll", "public class Foo {}");
         string lacDir = Path.Combine(root, "lac", "GAC_MSIL", "Foo", "1.2.3.4__" + Token(foo));
         Compile(Path.Combine(lacDir, "de", "Foo.resources.dll"), "", culture: "de");
+        Directory.CreateDirectory(Path.Combine(lacDir, "de", "sub"));
+        File.WriteAllText(Path.Combine(lacDir, "de", "sub", "notes.txt"), "");
         File.Copy(foo, Path.Combine(lacDir, "Foo.dll"));
         string bar = Compile("app/Bar.dll", "public class Bar { public Foo F; }", refs: foo);
 
@@ -78,6 +84,7 @@ public sealed class LacUtilTests : IDisposable
         Assert.Contains("Foo.dll added.", output);
         Assert.True(File.Exists(Path.Combine(root, "app", "Foo.dll")), output);
         Assert.True(File.Exists(Path.Combine(root, "app", "de", "Foo.resources.dll")), output);
+        Assert.True(File.Exists(Path.Combine(root, "app", "de", "sub", "notes.txt")), output);
     }
 
     [Fact]
