@@ -154,13 +154,13 @@ namespace PELTELOR.ElreVia.LACUtil
                 string stGacSearchPath = string.Empty;
                 bool bNeedTarget = true;
                 bool bTargetSpecified = false;
-                bool bGaPathSecified = false;
-                bool bInstallFolder = false;
+                bool bGacSearchPathSpecified = false;
+                bool bActionPathGiven = false;
                 bool bVerbose = false;
                 bool bMoreThanOneAction = false;
                 Action executeAction = Action.Unknown;
                 bool bExpectLacAssembly = false;
-                bool bInstallFolderMentioned = false;
+                bool bExpectFolder = false;
                 bool bExpectRefsAssembly = false;
                 foreach (string stArg in args)
                 {
@@ -170,13 +170,12 @@ namespace PELTELOR.ElreVia.LACUtil
                     {
                         stAssemblyPath = stArg.Substring(3);
                         executeAction = Action.InstallFile;
-                        // bInstallFolder marks that an action path has already been given. A
-                        // second action path sets bMoreThanOneAction, and the run is then rejected
-                        // after parsing.
-                        if (bInstallFolder)
+                        // A second action path sets bMoreThanOneAction, and the run is then
+                        // rejected after parsing.
+                        if (bActionPathGiven)
                             bMoreThanOneAction = true;
                         else
-                            bInstallFolder = true;
+                            bActionPathGiven = true;
                     }
                     else if (stArg.Equals("install"))
                     {
@@ -189,24 +188,24 @@ namespace PELTELOR.ElreVia.LACUtil
                         {
                             stAssemblyPath = stArg;
                             executeAction = Action.InstallFile;
-                            if (bInstallFolder)
+                            if (bActionPathGiven)
                                 bMoreThanOneAction = true;
                             else
-                                bInstallFolder = true;
+                                bActionPathGiven = true;
                         }
                         else if (stArg.StartsWith("/f:"))
                         {
                             stAssemblyPath = stArg.Substring(3);
                             executeAction = Action.InstallFolder;
-                            if (bInstallFolder)
+                            if (bActionPathGiven)
                                 bMoreThanOneAction = true;
                             else
-                                bInstallFolder = true;
+                                bActionPathGiven = true;
                         }
                         else if (stArg.Equals("installfolder"))
                         {
                             executeAction = Action.InstallFolder;
-                            bInstallFolderMentioned = true;
+                            bExpectFolder = true;
                             continue;
                         }
                         else
@@ -214,29 +213,28 @@ namespace PELTELOR.ElreVia.LACUtil
                             // This branch is reached for the argument after "installfolder" or
                             // "updateGAC". executeAction was already set by the command word, so
                             // only the path is taken here.
-                            if (bInstallFolderMentioned)
+                            if (bExpectFolder)
                             {
                                 stAssemblyPath = stArg;
-                                if (bInstallFolder)
+                                if (bActionPathGiven)
                                     bMoreThanOneAction = true;
                                 else
-                                    bInstallFolder = true;
+                                    bActionPathGiven = true;
                             }
                             else if (stArg.StartsWith("/g:"))
                             {
                                 stAssemblyPath = stArg.Substring(3);
                                 executeAction = Action.UpdateGAC;
                                 bNeedTarget = false;
-                                if (bInstallFolder)
+                                if (bActionPathGiven)
                                     bMoreThanOneAction = true;
                                 else
-                                    bInstallFolder = true;
+                                    bActionPathGiven = true;
                             }
                             else if (stArg.Equals("updateGAC", StringComparison.OrdinalIgnoreCase))
                             {
-                                // This reuses the installfolder flag, so the next argument becomes
-                                // the folder path for the GAC update.
-                                bInstallFolderMentioned = true;
+                                // The next argument becomes the folder path for the GAC update.
+                                bExpectFolder = true;
                                 executeAction = Action.UpdateGAC;
                                 bNeedTarget = false;
                                 continue;
@@ -253,10 +251,10 @@ namespace PELTELOR.ElreVia.LACUtil
                                 {
                                     stAssemblyPath = stArg;
                                     executeAction = Action.CopyRefs;
-                                    if (bInstallFolder)
+                                    if (bActionPathGiven)
                                         bMoreThanOneAction = true;
                                     else
-                                        bInstallFolder = true;
+                                        bActionPathGiven = true;
                                 }
                                 else if (stArg.StartsWith("/t:"))
                                 {
@@ -273,7 +271,7 @@ namespace PELTELOR.ElreVia.LACUtil
                                 {
                                     stGacSearchPath = stArg.Substring("--gacsearchpath=".Length);
                                     stGacSearchPath = ExpandEnvironmentVariables(stGacSearchPath);
-                                    bGaPathSecified = true;
+                                    bGacSearchPathSpecified = true;
                                 }
                                 else if (stArg.Equals("-v") || stArg.Equals("--verbose"))
                                 {
@@ -292,7 +290,7 @@ namespace PELTELOR.ElreVia.LACUtil
                     // x.dll", "-v" is not a path and "x.dll" is reported as an unrecognized
                     // option.
                     bExpectLacAssembly = false;
-                    bInstallFolderMentioned = false;
+                    bExpectFolder = false;
                     bExpectRefsAssembly = false;
                 }
 
@@ -375,7 +373,7 @@ namespace PELTELOR.ElreVia.LACUtil
                 }
                 else if (executeAction == Action.CopyRefs)
                 {
-                    if (!bGaPathSecified)
+                    if (!bGacSearchPathSpecified)
                     {
                         Console.WriteLine("Mandatory option --gacsearchpath not specified");
                         return 2;
