@@ -61,9 +61,9 @@ namespace PELTELOR.ElreVia.LACUtil
             byte[] buffer = name.GetPublicKeyToken();
             // A reference whose token matches any of these three is treated as a platform assembly
             // and is not copied.
-            return ByteArrayEquals(buffer, AssemblyLoader.PUBLIC_KEY_TOKEN_1) ||
-                   ByteArrayEquals(buffer, AssemblyLoader.PUBLIC_KEY_TOKEN_2) ||
-                   ByteArrayEquals(buffer, AssemblyLoader.PUBLIC_KEY_TOKEN_3);
+            return ByteArrayEquals(buffer, PUBLIC_KEY_TOKEN_1) ||
+                   ByteArrayEquals(buffer, PUBLIC_KEY_TOKEN_2) ||
+                   ByteArrayEquals(buffer, PUBLIC_KEY_TOKEN_3);
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace PELTELOR.ElreVia.LACUtil
                                 }
                                 Console.WriteLine();
                             }
-                        };
+                        }
                     }
                 }
                 else if (executeAction == Action.UpdateGAC)
@@ -500,7 +500,7 @@ namespace PELTELOR.ElreVia.LACUtil
         /// and valued by the found file path. It resolves references against the cache layout first
         /// and then against a name\version\name.dll layout.
         /// </summary>
-        public static void CollectReferencedAssemblies(System.Reflection.Assembly assembly, string[] stSearchPaths, IDictionary<string, string> referencedAssemblies)
+        public static void CollectReferencedAssemblies(Assembly assembly, string[] stSearchPaths, IDictionary<string, string> referencedAssemblies)
         {
             AssemblyName[] refs = assembly.GetReferencedAssemblies();
             foreach (AssemblyName refName in refs)
@@ -553,7 +553,7 @@ namespace PELTELOR.ElreVia.LACUtil
                             //will attempt to load an assembly of the same identity from a different location and fail because 
                             //either it finds the instance already loaded and can't load a different instance, or because the 
                             //metadata resolution did not result in the same version that way and it's a reference-only assembly
-                            Assembly refAssembly = System.Reflection.Assembly.LoadFrom(stRefPath);
+                            Assembly refAssembly = Assembly.LoadFrom(stRefPath);
                             referencedAssemblies.Add(refName.FullName, stRefPath);
                             CollectReferencedAssemblies(refAssembly, stSearchPaths, referencedAssemblies);
                         }
@@ -601,7 +601,7 @@ namespace PELTELOR.ElreVia.LACUtil
                 {
                     if (_rule.IdentityReference == users)
                     {
-                        var rule = ((System.Security.AccessControl.FileSystemAccessRule)_rule);
+                        var rule = (FileSystemAccessRule)_rule;
                         if (rule.AccessControlType == AccessControlType.Allow)
                         {
                             // Adding the Modify bits must leave the rights unchanged, meaning
@@ -626,9 +626,9 @@ namespace PELTELOR.ElreVia.LACUtil
         {
             try
             {
-                var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-                var principal = identity != null ? new System.Security.Principal.WindowsPrincipal(identity) : null;
-                return principal != null && principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+                var identity = WindowsIdentity.GetCurrent();
+                var principal = identity != null ? new WindowsPrincipal(identity) : null;
+                return principal != null && principal.IsInRole(WindowsBuiltInRole.Administrator);
             }
             catch
             {
@@ -748,7 +748,7 @@ namespace PELTELOR.ElreVia.LACUtil
         internal static void InstallLAC(string stAssemblyPath, string stTarget)
         {
             AssemblyName assemblyName = AssemblyName.GetAssemblyName(stAssemblyPath);
-            Console.WriteLine(String.Format("Installing {0}", assemblyName.ToString()));
+            Console.WriteLine(String.Format("Installing {0}", assemblyName));
             string stAssemblyLacPath = GetLacPath(assemblyName);
             if (stAssemblyLacPath != null)
             {
@@ -806,9 +806,9 @@ namespace PELTELOR.ElreVia.LACUtil
                 FileVersionInfo fViGAC = FileVersionInfo.GetVersionInfo(stGacAssembly);
                 FileVersionInfo fVi = FileVersionInfo.GetVersionInfo(stAssembly);
                 // Extract version from FileVersion
-                Version gacVersion = System.Version.Parse(fViGAC.FileVersion);
-                Version Version = System.Version.Parse(fVi.FileVersion);
-                if (gacVersion < Version)
+                Version gacVersion = Version.Parse(fViGAC.FileVersion);
+                Version version = Version.Parse(fVi.FileVersion);
+                if (gacVersion < version)
                     return true;
                 return false;
             }
